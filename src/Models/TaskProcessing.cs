@@ -20,5 +20,8 @@ namespace Elvavex.ProjectsLib.Models
         public virtual string ProjectUUID { get; set; }
 
         public virtual string ContractUUID { get; set; }
+
+        /// <summary>Login of the user whose calendar event this task came from.</summary>
+        public virtual string UserId { get; set; } = null!;
     }
 }

@@ -168,7 +168,7 @@ public class GoogleImportService
     {
       if (UsePersonalAccess)
       {
-        credPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        credPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
         if (!String.IsNullOrEmpty(credPath))
         {
           credPath = Path.Combine(credPath, ".credentials", "elrotec-calendar-stats.json");

@@ -11,7 +11,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using WinSCP;
+using Version = System.Version;
 using System.IO;
 
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Elvavex.Contents;
-using Elvavex.Contents.Entities;
 using Elvavex.Helpers;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;
@@ -15,12 +14,12 @@ public class PaymentEditable : ProjectsEditableBase<Payment>
     {
         var fields = base.GetFields(context).ToList();
 
-        fields.GetField(it => it.ProjectUUID).WithLookupEditor<Project>(o =>
+        fields.GetField<Payment>(it => it.ProjectUUID).WithLookupEditor<Project>(o =>
         {
             o.RepositoryName = "projects"; o.AllowNull = true; o.LookupFields = ["Name"];
             return o;
         });
-        fields.GetField(it => it.ContractUUID).WithLookupEditor<Contract>(o =>
+        fields.GetField<Payment>(it => it.ContractUUID).WithLookupEditor<Contract>(o =>
         {
             o.RepositoryName = "projects"; o.AllowNull = true; o.LookupFields = ["Description"];
             o.OnFilter = e =>
@@ -32,13 +31,13 @@ public class PaymentEditable : ProjectsEditableBase<Payment>
             };
             return o;
         });
-        fields.GetField(it => it.Date).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.VariableSymbol).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.Amount).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.PayDate).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.PurgeDate).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.InvoiceNumber).WithGrid(1, GridFieldType.Not_editable);
-        fields.GetField(it => it.InvoicedBy).WithTitle("Fakturuje").WithGrid(1, GridFieldType.Not_editable, null, false).WithGridTemplate(it => it.InvoicedByPerson.ToString()).WithEnumEditor<InvoicedByEnum>(o =>
+        fields.GetField<Payment>(it => it.Date).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.VariableSymbol).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.Amount).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.PayDate).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.PurgeDate).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.InvoiceNumber).WithGrid(1, GridFieldType.Not_editable);
+        fields.GetField<Payment>(it => it.InvoicedBy).WithTitle("Fakturuje").WithGrid(1, GridFieldType.Not_editable, null, false).WithGridTemplate(it => it.InvoicedByPerson.ToString()).WithEnumEditor<InvoicedByEnum>(o =>
         {
             o.AllowNull = true; o.EnumSelectType = EnumSelectType.Radios;
             return o;

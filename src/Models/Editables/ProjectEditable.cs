@@ -6,15 +6,18 @@ using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Elvavex.Contents;
 using Elvavex.Helpers;
-using Elvavex.PaymentsLib;
-using Elvavex.ProjectsLib.Helpers;
-using Elvavex.PaymentsLib.Models;
 using Elvavex.ProjectsLib.Services;
 using Elvavex.Web.Components.Editable;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;
 using Microsoft.EntityFrameworkCore;
-using Util = Elvavex.Helpers.Util;
+using Projects = Elvavex.ProjectsLib.Models;
+using Clients = Elvavex.ProjectsLib.Models;
+using Timesheets = Elvavex.ProjectsLib.Models;
+using Hostings = Elvavex.ProjectsLib.Models;
+using Payments = Elvavex.ProjectsLib.Models;
+using Addresses = Elvavex.ProjectsLib.Models;
+using Contracts = Elvavex.ProjectsLib.Models;
 
 namespace Elvavex.ProjectsLib.Models.Editables
 {

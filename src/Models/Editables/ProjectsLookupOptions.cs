@@ -3,7 +3,6 @@ using Elvavex.Helpers;
 using Elvavex.ProjectsLib.Services;
 using Elvavex.Web.Components.Editable;
 using Elvavex.Web.Components.Editable.LookupProvider;
-using Elvavex.Web.Helpers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System;
