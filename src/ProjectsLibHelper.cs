@@ -33,6 +33,7 @@ namespace Elvavex.ProjectsLib
             services.AddSingleton<ProjectService>();
             services.AddSingleton<GoogleImportService>();
             services.AddSingleton<DatabaseDeployService>();
+            services.AddSingleton<IProjectsApiData, ProjectsApiData>();
             services.AddTransient<RemoteDbBackupMiddleware>();
             services.AddOptions<RemoteDbBackupOptions>().Configure(o => o.RepositoryName = "projects");
             services.AddOptions<TimeProcessingOptions>();
