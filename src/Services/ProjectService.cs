@@ -58,7 +58,7 @@ namespace Elvavex.ProjectsLib.Services
                     break;
             }
 
-            var domain = hosting?.DomainName.NullOrEmpty(project.Name);
+            var domain = (hosting?.DomainName).NullOrEmpty(project.Name);
             var gitUrl = $"https://git.devhost.example/client-projects/{domain}";
             var svnUrlTrunk = $"https://svn.devhost.example/svn/WebProjects/{domain}/trunk";
             var svnUrlStorm = $"https://svn.devhost.example/svn/StormCMS/{domain}";
