@@ -6,6 +6,7 @@ using Elvavex.ProjectsLib.Services;
 using Elvavex.Web;
 using Elvavex.Web.Components.Editable;
 using Elvavex.Web.Models;
+using static Elvavex.ProjectsLib.Tests.TestHost;
 
 namespace Elvavex.ProjectsLib.Tests;
 
@@ -24,13 +25,6 @@ public class ApiModeTests : IAsyncLifetime
     {
         ProjectsLibHelper.EditableType = EditableType.DirectSql;
         await host.DisposeAsync();
-    }
-
-    private static T Store<T>(T item) where T : ContentBase
-    {
-        using var db = RepositoryDbContext.Create("projects");
-        db.Save(item);
-        return item;
     }
 
     [Fact]

@@ -4,18 +4,12 @@ using Elvavex.ProjectsLib.Models.Editables;
 using Elvavex.Web.Components.Editable.LookupProvider;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services.Editable;
+using static Elvavex.ProjectsLib.Tests.TestHost;
 
 namespace Elvavex.ProjectsLib.Tests;
 
 public class EditableTests
 {
-    private static T Store<T>(T item) where T : ContentBase
-    {
-        using var db = RepositoryDbContext.Create("projects");
-        db.Save(item);
-        return item;
-    }
-
     private static O Options<O>(IEnumerable<EditableFieldInfo> fields, string name) => (O)fields.Single(f => f.Name == name).EditorOptions!;
 
     [Fact]

@@ -3,18 +3,12 @@ using Elvavex.ProjectsLib.Models;
 using Elvavex.ProjectsLib.Services;
 using Elvavex.Shop.Services;
 using MimeKit;
+using static Elvavex.ProjectsLib.Tests.TestHost;
 
 namespace Elvavex.ProjectsLib.Tests;
 
 public class InvoiceTests
 {
-    private static T Store<T>(T item) where T : ContentBase
-    {
-        using var db = RepositoryDbContext.Create("projects");
-        db.Save(item);
-        return item;
-    }
-
     private static Payment Load(string uuid)
     {
         using var db = RepositoryDbContext.Create("projects");

@@ -1,3 +1,4 @@
+using Elvavex.Contents;
 using Elvavex.ProjectsLib;
 using Elvavex.ProjectsLib.Services;
 using Elvavex.Web.Services;
@@ -42,6 +43,14 @@ public sealed class TestHost : IAsyncDisposable
     }
 
     public T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>Stores the item in the "projects" database.</summary>
+    public static T Store<T>(T item) where T : ContentBase
+    {
+        using var db = RepositoryDbContext.Create("projects");
+        db.Save(item);
+        return item;
+    }
 
     public async ValueTask DisposeAsync()
     {

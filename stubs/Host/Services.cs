@@ -145,7 +145,7 @@ namespace Elvavex.Web.Services
             message.Body = body.ToMessageBody();
             var outbox = Environment.Current.MapDataPath(OutboxVirtualPath);
             Directory.CreateDirectory(outbox);
-            await message.WriteToAsync(Path.Combine(outbox, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.eml"));
+            await message.WriteToAsync(Path.Combine(outbox, $"{DateTime.Now:yyyyMMdd-HHmmss-fffffff}-{Guid.NewGuid():N}.eml"));
         }
 
         private static string fill(string template, object model) =>
