@@ -32,11 +32,9 @@ namespace Elvavex.ProjectsLib.Services
         public static int ReminderDays = 5;
         public static int PaymentPurgeDays = 14;
         public static decimal VatPercent = 21m;
+        public static string AresUrl = "https://ares.gov.cz/ekonomicke-subjekty-v-be/rest/";
 
-        private static readonly HttpClient aresClient = new HttpClient
-        {
-            BaseAddress = new System.Uri("https://ares.gov.cz/ekonomicke-subjekty-v-be/rest/")
-        };
+        private static readonly HttpClient aresClient = new HttpClient();
 
         private ILogger<InvoiceService> logger;
         public ILogger<InvoiceService> Logger { get => logger; set => logger = value; }
@@ -394,7 +392,7 @@ namespace Elvavex.ProjectsLib.Services
 
         public async Task<Address> GetAresAddress(string companyId)
         {
-            var response = await aresClient.GetAsync("ekonomicke-subjekty/" + companyId.Trim());
+            var response = await aresClient.GetAsync(AresUrl + "ekonomicke-subjekty/" + companyId.Trim());
             if (!response.IsSuccessStatusCode)
             {
                 logger.LogWarning($"ARES nevrátil subjekt pro IČ {companyId}: {response.StatusCode}");
