@@ -1,7 +1,7 @@
 using Elvavex.Contents;
 using Elvavex.ProjectsLib.Models;
 using Elvavex.ProjectsLib.Services;
-using Elvavex.Servers;
+using Stubs.Servers;
 using Elvavex.Web;
 using Microsoft.Data.Sqlite;
 

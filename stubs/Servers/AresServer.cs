@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs.Servers;
 
@@ -26,17 +25,12 @@ public sealed class AresServer : IAsyncDisposable
 
     public static async Task<AresServer> StartAsync(params AresSubject[] subjects)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        var app = builder.Build();
         var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
-        app.MapGet("/ekonomicke-subjekty-v-be/rest/ekonomicke-subjekty/{ico}", (string ico) =>
-            subjects.FirstOrDefault(s => s.Ico == ico) is { } s
-                ? Results.Json(new { s.Ico, s.ObchodniJmeno, s.Dic, s.Sidlo, DalsiUdaje = s.OtherSeats?.Select(seat => new { Sidlo = new[] { new { Sidlo = seat } } }) }, json)
-                : Results.NotFound());
-        app.Urls.Add("http://127.0.0.1:0");
-        await app.StartAsync();
-        return new AresServer(app);
+        return new AresServer(await LocalWebServer.StartAsync(app =>
+            app.MapGet("/ekonomicke-subjekty-v-be/rest/ekonomicke-subjekty/{ico}", (string ico) =>
+                subjects.FirstOrDefault(s => s.Ico == ico) is { } s
+                    ? Results.Json(new { s.Ico, s.ObchodniJmeno, s.Dic, s.Sidlo, DalsiUdaje = s.OtherSeats?.Select(seat => new { Sidlo = new[] { new { Sidlo = seat } } }) }, json)
+                    : Results.NotFound())));
     }
 
     public ValueTask DisposeAsync() => app.DisposeAsync();

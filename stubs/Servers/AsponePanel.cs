@@ -4,18 +4,16 @@
 // database's backup, else 401; GET /download/{token} serves the backup file it was given (the token is the key).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
-namespace Elvavex.Servers
+namespace Stubs.Servers;
+
+public static class AsponePanel
 {
-    public static class AsponePanel
+    public static Task<WebApplication> StartAsync(string user, string password, string database, string backupPath)
     {
-        public static async Task<WebApplication> StartAsync(string user, string password, string database, string backupPath)
+        var token = Guid.NewGuid().ToString("N");
+        return LocalWebServer.StartAsync(app =>
         {
-            var token = Guid.NewGuid().ToString("N");
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            var app = builder.Build();
             app.MapPost("/backup", async (HttpRequest request) =>
             {
                 var form = await request.ReadFormAsync();
@@ -23,9 +21,6 @@ namespace Elvavex.Servers
                     ? Results.Text($"{request.Scheme}://{request.Host}/download/{token}") : Results.Unauthorized();
             });
             app.MapGet("/download/{key}", (string key) => key == token ? Results.File(backupPath, "application/zip") : Results.NotFound());
-            app.Urls.Add("http://127.0.0.1:0");
-            await app.StartAsync();
-            return app;
-        }
+        });
     }
 }

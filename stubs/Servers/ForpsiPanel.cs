@@ -5,18 +5,16 @@
 // was given (the database file itself, not zipped) only with that cookie; a wrong login gets 401.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
-namespace Elvavex.Servers
+namespace Stubs.Servers;
+
+public static class ForpsiPanel
 {
-    public static class ForpsiPanel
+    public static Task<WebApplication> StartAsync(string user, string password, string database, string backupPath)
     {
-        public static async Task<WebApplication> StartAsync(string user, string password, string database, string backupPath)
+        var session = Guid.NewGuid().ToString("N");
+        return LocalWebServer.StartAsync(app =>
         {
-            var session = Guid.NewGuid().ToString("N");
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            var app = builder.Build();
             app.MapGet("/login", () => Results.Content("<form method=post><input name=user><input name=password type=password><button>Login</button></form>", "text/html"));
             app.MapPost("/login", async (HttpContext context) =>
             {
@@ -30,9 +28,6 @@ namespace Elvavex.Servers
                 ? Results.Content($"<a href=\"/backup/{database}\">{database}</a>", "text/html") : Results.Redirect("/login"));
             app.MapGet("/backup/{name}", (HttpRequest request, string name) => request.Cookies["session"] == session && name == database
                 ? Results.File(backupPath, "application/octet-stream") : Results.Unauthorized());
-            app.Urls.Add("http://127.0.0.1:0");
-            await app.StartAsync();
-            return app;
-        }
+        });
     }
 }
