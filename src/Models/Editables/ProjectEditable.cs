@@ -11,6 +11,7 @@ using Elvavex.Web.Components.Editable;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;
 using Microsoft.EntityFrameworkCore;
+// The form names the models by their old libraries; all of them now stand in Elvavex.ProjectsLib.Models.
 using Projects = Elvavex.ProjectsLib.Models;
 using Clients = Elvavex.ProjectsLib.Models;
 using Timesheets = Elvavex.ProjectsLib.Models;
