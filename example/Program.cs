@@ -11,6 +11,7 @@ Elvavex.Environment.Current = new Elvavex.Environment(args.FirstOrDefault(a => !
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<ReportService>().AddSingleton<MessageService>().AddProjectsLib();
+builder.Services.Configure<RemoteDbBackupOptions>(o => o.DbName = "projects");
 
 var app = builder.Build();
 Elvavex.Environment.Services = app.Services;
