@@ -32,17 +32,10 @@ public class BankMailTests
         Payment payment(string symbol, decimal amount, string? invoiceNumber = null) =>
             new() { ProjectUUID = project.UUID, VariableSymbol = symbol, Amount = amount, InvoiceNumber = invoiceNumber! };
         var payments = new[] { payment("258001", 1210m), payment("258002", 605m, "INV-1"), payment("258003", 100m), payment("258004", 1210m) };
-        using (var ctx = RepositoryDbContext.Create("projects"))
-        {
-            ctx.Save(address);
-            ctx.Save(project);
-            foreach (var item in payments) ctx.Save(item);
-        }
-        Payment stored(int index)
-        {
-            using var ctx = RepositoryDbContext.Create("projects");
-            return ctx.Set<Payment>().Find(payments[index].UUID)!;
-        }
+        TestHost.Store(address);
+        TestHost.Store(project);
+        foreach (var item in payments) TestHost.Store(item);
+        Payment stored(int index) => TestHost.Find<Payment>(payments[index].UUID);
 
         using var server = new Pop3Server(mailbox, "bank", "secret");
         (InvoiceService.Pop3Host, InvoiceService.Pop3Port, InvoiceService.Pop3UseSsl, InvoiceService.Pop3User, InvoiceService.Pop3Password) =

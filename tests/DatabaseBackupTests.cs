@@ -11,9 +11,8 @@ public class DatabaseBackupTests
 {
     static void storeClients(params string[] titles)
     {
-        using var db = RepositoryDbContext.Create("projects");
         foreach (var title in titles)
-            db.Save(new Client { Title = title });
+            TestHost.Store(new Client { Title = title });
     }
 
     static List<string> clientTitles(string dbName)

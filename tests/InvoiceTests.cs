@@ -9,12 +9,6 @@ namespace Elvavex.ProjectsLib.Tests;
 
 public class InvoiceTests
 {
-    private static Payment Load(string uuid)
-    {
-        using var db = RepositoryDbContext.Create("projects");
-        return db.Set<Payment>().Find(uuid)!;
-    }
-
     private static List<MimeMessage> Outbox() =>
         Directory.Exists(Environment.Current.MapDataPath("outbox"))
             ? Directory.GetFiles(Environment.Current.MapDataPath("outbox")).Order().Select(f => MimeMessage.Load(f)).ToList()
@@ -64,7 +58,7 @@ public class InvoiceTests
 
         var payment = await host.Get<InvoiceService>().CreatePeriodicPayment(project, contract, new DateTime(2026, 1, 1));
 
-        var stored = Load(payment.UUID);
+        var stored = Find<Payment>(payment.UUID);
         Assert.Equal((3630m, 0.21m, yy + "8042", DateTime.Today.AddDays(14)), (stored.Amount!.Value, stored.VatRate!.Value, stored.VariableSymbol, stored.PurgeDate!.Value));
         Assert.Contains("za období 01.01.2026 - 01.04.2026", stored.Description);
         Assert.True(File.Exists(Environment.Current.MapVirtualPath($"/files/proforma/{yy}8042.pdf")));
@@ -80,7 +74,7 @@ public class InvoiceTests
         var path = await service.CreateReport(payment, "Invoice");
 
         Assert.Equal("/files/invoice/257001.pdf", path);
-        Assert.Equal("257001", Load(payment.UUID).InvoiceNumber);
+        Assert.Equal("257001", Find<Payment>(payment.UUID).InvoiceNumber);
         File.WriteAllText(Environment.Current.MapVirtualPath(path), "kept");
         Assert.Equal(path, await service.CreateReport(payment, "Invoice", false));
         Assert.Equal("kept", File.ReadAllText(Environment.Current.MapVirtualPath(path)));
@@ -106,7 +100,7 @@ public class InvoiceTests
         Assert.All(mails, m => Assert.Equal("billing@vendor.example", m.Cc.Mailboxes.Single().Address));
         Assert.Equal(["268001.pdf", "267001.pdf", null], mails.Select(m => m.Attachments.SingleOrDefault()?.ContentDisposition.FileName));
         var date = DateTime.Today.ToString("dd.MM.yyyy");
-        Assert.Equal($"Proforma: 268001 datum: {date} to: client@example.com, Faktura: 267001 datum: {date} to: client@example.com", Load(payment.UUID).SendedInvoices);
+        Assert.Equal($"Proforma: 268001 datum: {date} to: client@example.com, Faktura: 267001 datum: {date} to: client@example.com", Find<Payment>(payment.UUID).SendedInvoices);
     }
 
     [Fact]
@@ -120,17 +114,17 @@ public class InvoiceTests
         var sixDaysAgo = DateTime.Today.AddDays(-6).ToString("dd.MM.yyyy");
 
         Assert.Equal(1, await service.CheckUnpayed());
-        Assert.StartsWith("UpominkaI: 268001 datum: " + DateTime.Today.ToString("dd.MM.yyyy"), Load(payment.UUID).SendedInvoices);
+        Assert.StartsWith("UpominkaI: 268001 datum: " + DateTime.Today.ToString("dd.MM.yyyy"), Find<Payment>(payment.UUID).SendedInvoices);
         Assert.Equal(0, await service.CheckUnpayed());
         payment.SendedInvoices = $"UpominkaI: 268001 datum: {sixDaysAgo} to: client@example.com";
         Store(payment);
         Assert.Equal(1, await service.CheckUnpayed());
-        Assert.Contains(", UpominkaII: 268001 datum: ", Load(payment.UUID).SendedInvoices);
+        Assert.Contains(", UpominkaII: 268001 datum: ", Find<Payment>(payment.UUID).SendedInvoices);
         Assert.Equal(0, await service.CheckUnpayed());
         payment.SendedInvoices += $", UpominkaII: 268001 datum: {sixDaysAgo} to: client@example.com";
         Store(payment);
         Assert.Equal(1, await service.CheckUnpayed());
-        Assert.True(Load(payment.UUID).Overdue);
+        Assert.True(Find<Payment>(payment.UUID).Overdue);
         Assert.Equal(0, await service.CheckUnpayed());
         Assert.Equal(["client@example.com", "client@example.com", InvoiceService.ReminderAdminEmail], Outbox().Select(m => m.To.Mailboxes.Single().Address));
     }

@@ -52,6 +52,13 @@ public sealed class TestHost : IAsyncDisposable
         return item;
     }
 
+    /// <summary>The stored row of the "projects" database.</summary>
+    public static T Find<T>(string uuid) where T : ContentBase
+    {
+        using var db = RepositoryDbContext.Create("projects");
+        return db.Set<T>().Find(uuid)!;
+    }
+
     public async ValueTask DisposeAsync()
     {
         Http.Dispose();

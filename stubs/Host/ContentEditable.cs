@@ -25,10 +25,11 @@ namespace Elvavex.Web.Components.Editable
         /// <summary>The content type's schema when it comes from the content API; else the stored properties of T.</summary>
         protected Schema? _schema;
 
-        /// <summary>The plug-in's editable of T, or the plain one when it has none.</summary>
-        public static ContentEditable<T> Create() =>
-            (ContentEditable<T>)Activator.CreateInstance(HostTypes.All.FirstOrDefault(t => !t.IsAbstract && t.IsSubclassOf(typeof(ContentEditable<T>)))
-                ?? typeof(ContentEditable<T>))!;
+        /// <summary>The plug-in's editable class of T, or the plain one when it has none; looked up once.</summary>
+        private static readonly Lazy<Type> editableType = new(() =>
+            HostTypes.All.FirstOrDefault(t => !t.IsAbstract && t.IsSubclassOf(typeof(ContentEditable<T>))) ?? typeof(ContentEditable<T>));
+
+        public static ContentEditable<T> Create() => (ContentEditable<T>)Activator.CreateInstance(editableType.Value)!;
 
         protected EditableFieldInfo<T> Field(Expression<Func<T, object?>> expression) => new EditableFieldInfo<T>(EditableHelpers.GetName(expression));
 
