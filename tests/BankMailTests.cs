@@ -26,6 +26,7 @@ public class BankMailTests
             + "<tr><td>Counteraccount number:</td><td>123456789/0100</td></tr>\n<tr><td>Due date:</td><td>6.3.2025</td></tr>\n<tr><td>Variable symbol:</td><td>000258002</td></tr></table>");
         mail("3-other", "someone@other.example", "plain", plain("100,00", "258003"));
         mail("4-wrong", "info@kbinfo.cz", "plain", plain("1 000,00", "258004"));
+        mail("5-colleague", "co-owner@company.example", "plain", plain("100,00", "258003"));
 
         var address = new Address { Email = "client@client.example" };
         var project = new Project { Name = "Web", InvoiceAddressUUID = address.UUID };
@@ -55,9 +56,9 @@ public class BankMailTests
         var sent = MimeMessage.Load(Assert.Single(Directory.GetFiles(Environment.Current.MapDataPath("/outbox"))));
         Assert.Equal("client@client.example", sent.To.Mailboxes.Single().Address);
         Assert.Equal(invoiced.InvoiceNumber + ".pdf", sent.Attachments.Single().ContentDisposition!.FileName);
-        Assert.Equal(4, Directory.GetFiles(mailbox).Length);
+        Assert.Equal(5, Directory.GetFiles(mailbox).Length);
 
         Assert.Equal(0, await service.CheckBankFromMail());
-        Assert.Equal(new[] { "3-other.eml", "4-wrong.eml" }, Directory.GetFiles(mailbox).Select(Path.GetFileName).Order());
+        Assert.Equal(new[] { "3-other.eml", "4-wrong.eml", "5-colleague.eml" }, Directory.GetFiles(mailbox).Select(Path.GetFileName).Order());
     }
 }

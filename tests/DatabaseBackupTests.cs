@@ -69,12 +69,12 @@ public class DatabaseBackupTests
     }
 
     [Fact]
-    public async Task Db_backup_refuses_a_stale_or_foreign_hash_and_a_site_without_it_cannot_be_restored()
+    public async Task Db_backup_refuses_a_stale_future_or_foreign_hash_and_a_site_without_it_cannot_be_restored()
     {
         await using var host = await TestHost.StartAsync();
         var stale = ((long)(DateTime.UtcNow - new DateTime(2023, 1, 1)).TotalMilliseconds - 60_000 + 1586954) * 756;
 
-        foreach (var hash in new[] { stale.ToString("x"), "foreign" })
+        foreach (var hash in new[] { stale.ToString("x"), (stale + 3_600_000L * 756).ToString("x"), "foreign" })
             Assert.False((await host.Http.GetAsync("/db-backup?hash=" + hash)).IsSuccessStatusCode);
         await Assert.ThrowsAsync<NotImplementedException>(() => restore(host, HostingType.None, new Uri(host.Url).Authority + "/elsewhere"));
     }

@@ -178,6 +178,8 @@ public class EditableTests
         Assert.Equal("Forpsi", fields.Single(f => f.Name == "Type").GetGridText(hosting));
         Assert.Equal("ftp://u:p@ftp.web.cz", fields.Single(f => f.Name == "FtpString").GetValue(hosting));
         Assert.Equal(("db.cz", "dbu", "dbp"), (hosting.GetDbServer(), hosting.GetDbUser(), hosting.GetDbPassword()));
+        var bare = new Hosting { DomainName = "web.cz", PathUser = "u", PathPassword = "p", RemoteDBConnection = "database=web" };
+        Assert.Equal(("web.cz", "u", "p"), (bare.GetDbServer(), bare.GetDbUser(), bare.GetDbPassword()));
         Assert.StartsWith("https://projects.devhost.example/projects/admin-login?hostingId=" + hosting.UUID + "&hash=", hosting.GetProjectsAdminUrl());
         Assert.False(new HostingEditable().GetOptions(new EditableContext()).AllowDelete);
         Assert.False(new AddressEditable().GetOptions(new EditableContext()).AllowDelete);

@@ -20,6 +20,11 @@ public class GoogleImportTests
         End = new EventDateTime { DateTimeDateTimeOffset = start.AddHours(hours) }
     };
 
+    static Event AllDay(string id, string title, DateTime day) => new Event
+    {
+        Id = id, Summary = title, Start = new EventDateTime { Date = $"{day:yyyy-MM-dd}" }, End = new EventDateTime { Date = $"{day.AddDays(1):yyyy-MM-dd}" }
+    };
+
     static List<TaskProcessing> Tasks()
     {
         using var db = RepositoryDbContext.Create("projects");
@@ -38,6 +43,9 @@ public class GoogleImportTests
             Event("d", "Neznámý úkol", new DateTime(2025, 2, 12, 10, 0, 0), 1),
             Event("e", "Petr - kód", new DateTime(2025, 2, 20, 8, 0, 0), 2),
             Event("f", "Kárel - oprava", new DateTime(2025, 3, 31, 8, 0, 0), 3),
+            Event("g", null!, new DateTime(2025, 3, 3, 9, 0, 0), 1),
+            AllDay("h", "Jana dovolená", new DateTime(2025, 3, 10)),
+            AllDay("i", "Státní svátek", new DateTime(2025, 4, 18)),
         };
         EventsResource.Store(Calendar, events);
         var service = host.Get<GoogleImportService>();

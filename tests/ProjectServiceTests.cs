@@ -140,5 +140,8 @@ public class ProjectServiceTests
 
         iis.CreateSiteLocal("/home/web", "web.test");
         Assert.Equal("/home/web", Root("web.test"));
+        iis.CreateSiteLocal("/home/blog", "blog.test");
+        manager = new ServerManager();
+        Assert.NotNull(manager.ApplicationPools[manager.Sites["blog.test"]!.Applications[0].ApplicationPoolName!]);
     }
 }

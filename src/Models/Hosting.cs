@@ -22,16 +22,16 @@ namespace Elvavex.ProjectsLib.Models
         public Dictionary<string, string?> ParseConnectionString()
         {
             return RemoteDBConnection.Split(';')
-                .Select(s => new { key = s.Split('=').FirstOrDefault(), value = s.Split('=').Skip(1).FirstOrDefault() })
+                .Select(s => new { key = s.Split('=', 2).FirstOrDefault(), value = s.Split('=', 2).Skip(1).FirstOrDefault() })
                 .DistinctBy(it => it.key)
                 .ToDictionary(it => it.key, it => it.value);
         }
 
         public string GetDbServer() =>
-            ParseConnectionString().GetValueOrDefault("server", PathUser);
+            ParseConnectionString().GetValueOrDefault("server", DomainName);
 
         public string GetDbPassword() =>
-            ParseConnectionString().GetValueOrDefault("pwd", PathUser);
+            ParseConnectionString().GetValueOrDefault("pwd", PathPassword);
 
         [NotMapped]
         public HostingType HostingType => (HostingType)Type;

@@ -73,20 +73,20 @@ public class GoogleImportService
           {
             await progress?.IncrementMain(1);
             index++;
-            string eventTitle = StringHelper.RemoveDiacritics(evt.Summary.ToLower());
+            string eventTitle = StringHelper.RemoveDiacritics((evt.Summary ?? "").ToLower());
             // The first key contained in the lower-cased, diacritic-free title wins. Both "karel"
             // and "kárel" map to the same login; since diacritics are already removed, matching
             // relies on "karel". Events that match no key are logged and skipped.
             string user = Users.Where(it => eventTitle.Contains(it.Key)).Select(it => it.Value).FirstOrDefault();
             if (user == null)
             {
-              await (progress?.LogMessage(StringHelper.FormatWith("Unknown user for {0:dd.MM.yyyy HH:mm} : {1}", evt.Start.DateTimeDateTimeOffset.Value, eventTitle)));
+              await (progress?.LogMessage(StringHelper.FormatWith("Unknown user for {0:dd.MM.yyyy HH:mm} : {1}", evt.Start.DateTimeDateTimeOffset, eventTitle)));
               continue;
             }
 
-            // Days off are skipped when the title contains "volno" or the event has colour id "3";
-            // such events are never saved or updated.
-            if (eventTitle.Contains("volno") || evt.ColorId == "3")
+            // Days off are skipped when the title contains "volno" or the event has colour id "3",
+            // and so are all-day events, which have no start time; such events are never saved or updated.
+            if (eventTitle.Contains("volno") || evt.ColorId == "3" || evt.Start.DateTimeDateTimeOffset == null)
             {
               continue;
             }

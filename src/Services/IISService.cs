@@ -66,9 +66,9 @@ public class IISService
     site = serverManager.Sites[domain];
     if (site == null)
     {
-      // A missing site is created with a pool named after the domain, then reloaded through a new
+      // A missing site is created with its own "<domain>_pool" pool, then reloaded through a new
       // manager so the loop sees it.
-      CreateSite(domain, path, domain, "");
+      CreateSite(domain, path, "", "");
       serverManager = new ServerManager();
       site = serverManager.Sites[domain];
     }

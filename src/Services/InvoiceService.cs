@@ -23,8 +23,8 @@ namespace Elvavex.ProjectsLib.Services
     public class InvoiceService
     {
         public static string Pop3Host = "pop3.forpsi.com";
-        public static int Pop3Port = 110;
-        public static bool Pop3UseSsl = false;
+        public static int Pop3Port = 995;
+        public static bool Pop3UseSsl = true;
         public static string Pop3User = "bank@company.example";
         public static string Pop3Password = "<pop3-password>";
         public static string[] BankMailSenders = new[] { "owner@company.example", "kbinfo.cz" };
@@ -140,7 +140,7 @@ namespace Elvavex.ProjectsLib.Services
                     {
                         var msg = pop.GetMessage(i);
                         var from = msg.Headers.From.Address.ToLower();
-                        if (!BankMailSenders.Any(it => from.Contains(it))) continue;
+                        if (!BankMailSenders.Any(it => from == it || from.EndsWith("@" + it))) continue;
                         var part = msg.FindFirstPlainTextVersion();
                         var text = part != null ? part.GetBodyAsText() : StringHelper.RemoveHtml(msg.FindFirstHtmlVersion().GetBodyAsText());
                         text = text.Replace("\n", "#").Replace("\r", "#");

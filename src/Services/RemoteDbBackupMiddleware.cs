@@ -41,7 +41,7 @@ namespace Elvavex.ProjectsLib.Services
             var dec = Convert.ToInt64(hash, 16);
 
             dec = dec / 756 - 1586954;
-            if (currentTime() - dec > 30 * 1000)
+            if (Math.Abs(currentTime() - dec) > 30 * 1000)
                 throw new Exception("Invalid hash");
         }
 

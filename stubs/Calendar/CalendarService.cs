@@ -83,12 +83,16 @@ namespace Google.Apis.Calendar.v3
             {
                 var items = Load(CalendarId)
                     .Where(e => ShowDeleted == true || e.Status != "cancelled")
-                    .Where(e => TimeMinDateTimeOffset == null || e.End?.DateTimeDateTimeOffset > TimeMinDateTimeOffset)
-                    .Where(e => TimeMaxDateTimeOffset == null || e.Start?.DateTimeDateTimeOffset < TimeMaxDateTimeOffset);
+                    .Where(e => TimeMinDateTimeOffset == null || at(e.End) > TimeMinDateTimeOffset)
+                    .Where(e => TimeMaxDateTimeOffset == null || at(e.Start) < TimeMaxDateTimeOffset);
                 if (OrderBy == OrderByEnum.StartTime)
-                    items = items.OrderBy(e => e.Start?.DateTimeDateTimeOffset);
+                    items = items.OrderBy(e => at(e.Start));
                 return new Events { Items = items.Take(MaxResults ?? 250).ToList() };
             }
+
+            /// <summary>The time of a start or end; an all-day event's date counts from its midnight.</summary>
+            private static DateTimeOffset? at(EventDateTime? time) =>
+                time?.DateTimeDateTimeOffset ?? (time?.Date == null ? null : DateTimeOffset.Parse(time.Date));
         }
 
         public class GetRequest
@@ -139,5 +143,7 @@ namespace Google.Apis.Calendar.v3.Data
     public class EventDateTime
     {
         public DateTimeOffset? DateTimeDateTimeOffset { get; set; }
+        /// <summary>The date (yyyy-MM-dd) of an all-day event, which has no time.</summary>
+        public string? Date { get; set; }
     }
 }
