@@ -11,14 +11,6 @@ using Elvavex.Web.Components.Editable;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;
 using Microsoft.EntityFrameworkCore;
-// The form names the models by their old libraries; all of them now stand in Elvavex.ProjectsLib.Models.
-using Projects = Elvavex.ProjectsLib.Models;
-using Clients = Elvavex.ProjectsLib.Models;
-using Timesheets = Elvavex.ProjectsLib.Models;
-using Hostings = Elvavex.ProjectsLib.Models;
-using Payments = Elvavex.ProjectsLib.Models;
-using Addresses = Elvavex.ProjectsLib.Models;
-using Contracts = Elvavex.ProjectsLib.Models;
 
 namespace Elvavex.ProjectsLib.Models.Editables
 {
@@ -26,7 +18,7 @@ namespace Elvavex.ProjectsLib.Models.Editables
     /// Edit form for a project. The client field and the delete guard apply only in DirectSql mode;
     /// the linked-record editors appear only once the target is a loaded Project.
     /// </summary>
-    public class ProjectEditable : ProjectsEditableBase<Projects.Project>
+    public class ProjectEditable : ProjectsEditableBase<Project>
     {
         public override IEnumerable<EditableFieldInfo> GetFields(EditableContext context)
         {
@@ -42,21 +34,21 @@ namespace Elvavex.ProjectsLib.Models.Editables
                 yield return this.Field(it => it.ParentUUID)
                     .WithTitle("Klient")
                     .WithNotNull("Klient u projektu je povinný")
-                    .WithProjectsLookupEditor<Clients.Client>(o =>
+                    .WithProjectsLookupEditor<Client>(o =>
                     {
                         o.RepositoryName = "projects";
                         // The field is still required by WithNotNull; AllowNull only adds an empty
                         // row to the picker.
                         o.AllowNull = true;
                         o.LookupType = LookupType.Uuid;
-                        o.LookupKey = nameof(Clients.Client.UUID);
-                        o.LookupFields = new List<string>() { nameof(Clients.Client.Title) };
-                        o.Order = nameof(Clients.Client.Title);
+                        o.LookupKey = nameof(Client.UUID);
+                        o.LookupFields = new List<string>() { nameof(Client.Title) };
+                        o.Order = nameof(Client.Title);
                         o.AllowTargetEdit = true;
                         return o;
                     })
                     .WithGrid()
-                    .WithGridTemplate<Projects.Project>(it => it.Client?.Title);
+                    .WithGridTemplate<Project>(it => it.Client?.Title);
             }
 
             yield return this.Field(it => it.Description)
@@ -82,11 +74,11 @@ namespace Elvavex.ProjectsLib.Models.Editables
             {
                 yield return this.Field(it => it.Times)
                     .WithGroup("Časy")
-                    .WithMultiObjectEditor<Timesheets.Time>(o =>
+                    .WithMultiObjectEditor<Time>(o =>
                     {
                         // ProjectUUID is hidden because every new time row is bound to this
                         // project in OnNewItem.
-                        o.OnGetFields = e => e.GetFields(context).Where(it => it.Name != nameof(Timesheets.Time.ProjectUUID));
+                        o.OnGetFields = e => e.GetFields(context).Where(it => it.Name != nameof(Time.ProjectUUID));
                         o.OnNewItem = (e, a) =>
                         {
                             // New time entries start at one hour, dated now, at the configured
@@ -101,14 +93,14 @@ namespace Elvavex.ProjectsLib.Models.Editables
                             return a;
                         };
                         // Time rows are listed newest first.
-                        o.OnGetData = async e => await getGridData<Timesheets.Time>($"{nameof(Timesheets.Time.ProjectUUID)} == \"{project.UUID}\"", $"{nameof(Timesheets.Time.Date)}", false);
+                        o.OnGetData = async e => await getGridData<Time>($"{nameof(Time.ProjectUUID)} == \"{project.UUID}\"", nameof(Time.Date), false);
                     });
 
                 yield return this.Field(it => it.Hostings)
                     .WithGroup("Hostingy")
-                    .WithMultiObjectEditor<Hostings.Hosting>(o =>
+                    .WithMultiObjectEditor<Hosting>(o =>
                     {
-                        o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Hostings.Hosting.ParentUUID));
+                        o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Hosting.ParentUUID));
                         o.OnNewItem = (e, a) =>
                         {
                             a.ParentUUID = project.UUID;
@@ -116,32 +108,32 @@ namespace Elvavex.ProjectsLib.Models.Editables
                             return a;
                         };
                         // Hostings are sorted by domain name, ascending by default.
-                        o.OnGetData = async e => await getGridData<Hostings.Hosting>($"{nameof(Hostings.Hosting.ParentUUID)} == \"{project.UUID}\"", $"{nameof(Hostings.Hosting.DomainName)}");
+                        o.OnGetData = async e => await getGridData<Hosting>($"{nameof(Hosting.ParentUUID)} == \"{project.UUID}\"", nameof(Hosting.DomainName));
                     });
 
 
                 yield return this.Field(it => it.Payments)
                     .WithGroup("Platby")
-                    .WithMultiObjectEditor<Payments.Payment>(o =>
+                    .WithMultiObjectEditor<Payment>(o =>
                     {
-                        o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Payments.Payment.ProjectUUID));
+                        o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Payment.ProjectUUID));
                         o.OnNewItem = (e, a) =>
                         {
                             a.ProjectUUID = project.UUID;
                             a.FolderName = "Payments";
                             return a;
                         };
-                        o.OnGetData = async e => await getGridData<Payments.Payment>($"{nameof(Payments.Payment.ProjectUUID)} == \"{project.UUID}\"", $"{nameof(Payments.Payment.Date)}", false);
+                        o.OnGetData = async e => await getGridData<Payment>($"{nameof(Payment.ProjectUUID)} == \"{project.UUID}\"", nameof(Payment.Date), false);
                     });
 
                 yield return this.Field(it => it.InvoiceAddressUUID)
                     .WithTitle("Fakturační adresa")
-                    .WithProjectsLookupEditor<Addresses.Address>(o =>
+                    .WithProjectsLookupEditor<Address>(o =>
                     {
                         o.RepositoryName = "projects";
                         o.LookupType = LookupType.Uuid;
-                        o.LookupKey = nameof(Addresses.Address.UUID);
-                        o.LookupFormat = $"{{{nameof(Addresses.Address.Name)}}} {{{nameof(Addresses.Address.Street)}}} {{{nameof(Addresses.Address.City)}}}";
+                        o.LookupKey = nameof(Address.UUID);
+                        o.LookupFormat = $"{{{nameof(Address.Name)}}} {{{nameof(Address.Street)}}} {{{nameof(Address.City)}}}";
                         o.AllowTargetEdit = true;
                         // Invoice addresses are limited to those of the project's client. With no
                         // client set, the filter matches addresses whose ParentUUID equals that
@@ -156,16 +148,16 @@ namespace Elvavex.ProjectsLib.Models.Editables
 
                 yield return this.Field(it => it.Contracts)
                    .WithGroup("Zakázky")
-                   .WithMultiObjectEditor<Contracts.Contract>(o =>
+                   .WithMultiObjectEditor<Contract>(o =>
                    {
-                       o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Contracts.Contract.ParentUUID));
+                       o.OnGetFields = e => e.ListFields(context).Where(it => it.Name != nameof(Contract.ParentUUID));
                        o.OnNewItem = (e, a) =>
                        {
                            a.ParentUUID = project.UUID;
                            a.FolderName = "Contracts";
                            return a;
                        };
-                       o.OnGetData = async e => await getGridData<Contracts.Contract>($"{nameof(Contracts.Contract.ParentUUID)} == \"{project.UUID}\"", $"{nameof(Contracts.Contract.DateFrom)}", false);
+                       o.OnGetData = async e => await getGridData<Contract>($"{nameof(Contract.ParentUUID)} == \"{project.UUID}\"", nameof(Contract.DateFrom), false);
                    });
             }
         }
@@ -192,7 +184,7 @@ namespace Elvavex.ProjectsLib.Models.Editables
             switch (e.EventType)
             {
                 case EditableEventType.Delete:
-                    var project = e.Context.GetTarget<Projects.Project>();
+                    var project = e.Context.GetTarget<Project>();
                     if (project is not null)
                     {
                         if (ProjectsLibHelper.EditableType == EditableType.DirectSql)
@@ -200,13 +192,13 @@ namespace Elvavex.ProjectsLib.Models.Editables
                             // Each Any() is a separate query. The first match wins, so the message
                             // names the first kind of record found in this order.
                             using var ctx = RepositoryDbContext.Create(project.Repository);
-                            if (ctx.Set<Contracts.Contract>().Any(it => it.ParentUUID == project.UUID))
+                            if (ctx.Set<Contract>().Any(it => it.ParentUUID == project.UUID))
                                 throw new Exception($"Nelze smazat projekt {project.Name} ({project.UUID}), protože obsahuje zakázky.");
-                            if (ctx.Set<Timesheets.Time>().Any(it => it.ProjectUUID == project.UUID))
+                            if (ctx.Set<Time>().Any(it => it.ProjectUUID == project.UUID))
                                 throw new Exception($"Nelze smazat projekt {project.Name} ({project.UUID}), protože obsahuje časy.");
-                            if (ctx.Set<Hostings.Hosting>().Any(it => it.ParentUUID == project.UUID))
+                            if (ctx.Set<Hosting>().Any(it => it.ParentUUID == project.UUID))
                                 throw new Exception($"Nelze smazat projekt {project.Name} ({project.UUID}), protože obsahuje hostings.");
-                            if (ctx.Set<Payments.Payment>().Any(it => it.ProjectUUID == project.UUID))
+                            if (ctx.Set<Payment>().Any(it => it.ProjectUUID == project.UUID))
                                 throw new Exception($"Nelze smazat projekt {project.Name} ({project.UUID}), protože obsahuje platby.");
                             if (ctx.Set<TaskProcessing>().Any(it => it.ProjectUUID == project.UUID))
                                 throw new Exception($"Nelze smazat projekt {project.Name} ({project.UUID}), protože obsahuje časy kalendáře.");
