@@ -62,8 +62,7 @@ public class IISService
   {
 
     ServerManager serverManager = new ServerManager();
-    Site site = null;
-    site = serverManager.Sites[domain];
+    Site site = serverManager.Sites[domain];
     if (site == null)
     {
       // A missing site is created with its own "<domain>_pool" pool, then reloaded through a new

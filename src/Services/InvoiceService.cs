@@ -53,7 +53,7 @@ namespace Elvavex.ProjectsLib.Services
             using (var ctx = RepositoryDbContext.Create("projects"))
             {
                 var projects = ctx.Set<Project>().Where(it => !string.IsNullOrEmpty(it.Name)).AsNoTracking().ToList();
-                var contracts = ctx.Set<Contract>().Where(it => it.Type == 10).AsNoTracking().ToList();
+                var contracts = ctx.Set<Contract>().Where(it => it.Type == (int)ContractType.Recurring).AsNoTracking().ToList();
                 var contractUuids = contracts.Select(it => it.UUID).ToList();
                 var maxPaymentDates = ctx.Set<Payment>()
                     .Where(it => contractUuids.Contains(it.ContractUUID) && it.Date != null)
@@ -338,8 +338,7 @@ namespace Elvavex.ProjectsLib.Services
                     .FirstOrDefault(it => it.UUID == payment.UUID);
                 var model = new PrintPaymentModel { Payment = payment };
                 var report = new ReportConfig(new Site("base"), reportId).AsActual();
-                string result = await reportService.GetAsPdfFile(report, model, false, path);
-                return result;
+                return await reportService.GetAsPdfFile(report, model, false, path);
             }
         }
 

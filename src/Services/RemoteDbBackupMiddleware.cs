@@ -31,9 +31,7 @@ namespace Elvavex.ProjectsLib.Services
 
         protected virtual long currentTime()
         {
-            var dt = DateTime.UtcNow - new DateTime(2023, 1, 1);
-            var res = dt.TotalMilliseconds;
-            return (long)res;
+            return (long)(DateTime.UtcNow - new DateTime(2023, 1, 1)).TotalMilliseconds;
         }
 
         public virtual void ValidateBackupHash(string hash)
@@ -57,7 +55,7 @@ namespace Elvavex.ProjectsLib.Services
 
                 var hash = context.Request.Query["hash"];
                 if (string.IsNullOrEmpty(hash))
-                    throw new Exception($"Token is required");
+                    throw new Exception("Token is required");
 
                 ValidateBackupHash(hash);
 

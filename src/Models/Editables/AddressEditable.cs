@@ -16,9 +16,7 @@ namespace Elvavex.ProjectsLib.Models.Editables
         public override IEnumerable<EditableFieldInfo> GetFields(EditableContext context)
         {           
             // Returned as is, so any field added later must be appended to this sequence.
-            IEnumerable<EditableFieldInfo> fields = base.GetFields(context);
-
-            return fields;
+            return base.GetFields(context);
         }
 
         public override EditableOptions GetOptions(EditableContext context)

@@ -50,7 +50,6 @@ namespace Elvavex.ProjectsLib.Models.Editables
         /// </summary>
         public override EditableOptions GetOptions(EditableContext context)
         {
-            var content = context.GetTarget<Client>();
             return new EditableOptions()
             {
                 AllowPopupCreate = true,

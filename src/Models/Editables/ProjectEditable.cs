@@ -83,12 +83,10 @@ namespace Elvavex.ProjectsLib.Models.Editables
                         {
                             // New time entries start at one hour, dated now, at the configured
                             // default rate.
-                            int hours = 1;
-
                             a.ProjectUUID = project.UUID;
                             a.FolderName = "Times";
                             a.Date = DateTime.Now;
-                            a.TotalTime = hours;
+                            a.TotalTime = 1;
                             a.Rate = Environment.GetService<Microsoft.Extensions.Options.IOptions<TimeProcessingOptions>>().Value.Rate;
                             return a;
                         };
