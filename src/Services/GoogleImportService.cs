@@ -92,19 +92,19 @@ public class GoogleImportService
             }
             // GoogleId identifies a calendar event, so re-importing updates the existing row
             // instead of adding a duplicate.
-            var taskProcessiong = ctx.Set<TaskProcessing>().Where(it => it.GoogleId == evt.Id).FirstOrDefault();
+            var taskProcessing = ctx.Set<TaskProcessing>().Where(it => it.GoogleId == evt.Id).FirstOrDefault();
             // Duration in hours, e.g. 09:00–10:30 gives 1.5.
             decimal time = (decimal)evt.End.DateTimeDateTimeOffset.Value.Subtract(evt.Start.DateTimeDateTimeOffset.Value).TotalHours;
-            if (taskProcessiong == null)
+            if (taskProcessing == null)
             {
               countNew++;
-              taskProcessiong = new TaskProcessing() { Title = evt.Summary, GoogleId = evt.Id, Date = evt.Start.DateTimeDateTimeOffset.Value.LocalDateTime, Time = time, UserId = user };
+              taskProcessing = new TaskProcessing() { Title = evt.Summary, GoogleId = evt.Id, Date = evt.Start.DateTimeDateTimeOffset.Value.LocalDateTime, Time = time, UserId = user };
             }
-            taskProcessiong.Title = evt.Summary;
-            taskProcessiong.Date = evt.Start.DateTimeDateTimeOffset.Value.LocalDateTime;
-            taskProcessiong.Time = time;
-            taskProcessiong.UserId = user;
-            ctx.Save(taskProcessiong);
+            taskProcessing.Title = evt.Summary;
+            taskProcessing.Date = evt.Start.DateTimeDateTimeOffset.Value.LocalDateTime;
+            taskProcessing.Time = time;
+            taskProcessing.UserId = user;
+            ctx.Save(taskProcessing);
             // The window start moves forward to the latest saved event start, so the next
             // month-long window begins where data actually ends rather than at the previous
             // window's end.
@@ -133,8 +133,7 @@ public class GoogleImportService
           }
         }
         await progress?.LogMessage($"Nalezeno {countNew} nových událostí z celkových {countTotal}. Ukládám data...");
-        // All rows are written in one SaveChanges at the end, so an exception before this point
-        // leaves nothing stored.
+        // Save has already written each row; SaveChanges writes whatever is still pending.
         ctx.SaveChanges();
       }
     }
@@ -149,12 +148,11 @@ public class GoogleImportService
   public async Task<CalendarService> CreateService()
   {
     var credential = await getCredentialsAsync();
-    var service = new CalendarService(new BaseClientService.Initializer()
+    return new CalendarService(new BaseClientService.Initializer()
     {
       HttpClientInitializer = credential,
       ApplicationName = ApplicationName,
     });
-    return service;
   }
 
   /// <summary>
@@ -191,13 +189,12 @@ public class GoogleImportService
     }
     if (UsePersonalAccess)
     {
-      UserCredential credential = AsyncHelper.AsyncResult(GoogleWebAuthorizationBroker.AuthorizeAsync(
+      return AsyncHelper.AsyncResult(GoogleWebAuthorizationBroker.AuthorizeAsync(
           secrets,
           Scopes,
           "user",
           CancellationToken.None,
           new FileDataStore(credPath, true)));
-      return credential;
     }
     return googleCredentials;
   }

@@ -25,9 +25,9 @@ public class PaymentEditable : ProjectsEditableBase<Payment>
             o.OnFilter = e =>
             {
                 // The contract list is filtered by the project currently set on the payment; with
-                // no project, pro is null and the filter compares against null.
-                var pro = context.GetTarget<Payment>()?.ProjectUUID;
-                return e.Where(it => it.ParentUUID == pro);
+                // no project, projectUUID is null and the filter compares against null.
+                var projectUUID = context.GetTarget<Payment>()?.ProjectUUID;
+                return e.Where(it => it.ParentUUID == projectUUID);
             };
             return o;
         });
